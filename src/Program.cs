@@ -25,10 +25,10 @@ namespace prnsender
 
         static void Main(string[] args)
         {
-            Program.Printer(args);
+            Program.Printer(args).Wait();
         }
 
-        static public async void Printer(string[] args)
+        static public async System.Threading.Tasks.Task Printer(string[] args)
         {
             try
             {
