@@ -112,7 +112,7 @@ namespace prnsender
                 // "-nodelete" still deletes it.
                 if(args.Length > 2)
                 {
-                    if (args[2].ToString() != "-nodelete")
+                    if (args[2] != "-nodelete")
                     {
                         System.IO.File.Delete(path_dat);
                     }
