@@ -1,5 +1,4 @@
 using ESCPOS_NET;
-using ESCPOS_NET.Emitters;
 using ESCPOS_NET.Utilities;
 using System;
 using System.Collections.Generic;
@@ -66,8 +65,6 @@ namespace prnsender
                 string address = configurations["address"].ToString();
                 string port = configurations["port"].ToString();
 
-
-                var emitter = new EPSON();
 
                 // The file bytes pass through unchanged, so the data file must already hold the
                 // printer's ESC/POS commands.

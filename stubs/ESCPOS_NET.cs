@@ -69,13 +69,6 @@ namespace ESCPOS_NET
     }
 }
 
-namespace ESCPOS_NET.Emitters
-{
-    public class EPSON
-    {
-    }
-}
-
 namespace ESCPOS_NET.Utilities
 {
     public static class ByteSplicer
